@@ -46,8 +46,8 @@ public sealed class AlignmentReport
         ("Rear axle", "Thrust angle", "ThrustAngle"),
     };
 
-    static readonly Color Red = Color.FromArgb(200, 30, 30);
-    static readonly Color Green = Color.FromArgb(20, 130, 50);
+    internal static readonly Color Red = Color.FromArgb(200, 30, 30);
+    internal static readonly Color Green = Color.FromArgb(20, 130, 50);
 
     public PrintDocument CreateDocument()
     {

@@ -14,7 +14,7 @@ public enum CasterMode
 
 public enum CasterStep
 {
-    NotStarted,
+    Idle,
     Straight,
     Left,
     Right,

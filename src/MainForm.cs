@@ -1,5 +1,4 @@
 using System.IO.Ports;
-using MivoVio.Ftdi;
 
 namespace MivoVio;
 
@@ -150,11 +149,11 @@ public sealed class MainForm : Form
         logBox.BackColor = Color.FromArgb(250, 250, 250);
 
         bottomSplit.Dock = DockStyle.Fill;
-        bottomSplit.Orientation = Orientation.Horizontal;
+        bottomSplit.Orientation = Orientation.Vertical;
         bottomSplit.Panel1.Controls.Add(headList);
         bottomSplit.Panel2.Controls.Add(logBox);
         split.Dock = DockStyle.Fill;
-        split.Orientation = Orientation.Vertical;
+        split.Orientation = Orientation.Horizontal;
         split.Panel1.Controls.Add(view);
         split.Panel2.Controls.Add(bottomSplit);
 
