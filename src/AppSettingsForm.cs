@@ -156,7 +156,7 @@ public sealed class AppSettingsForm : Form
             txtLogPath.Text = dlg.FileName;
     }
 
-    private static void Row(TableLayoutPanel grid, string label, Control c)
+    internal static void Row(TableLayoutPanel grid, string label, Control c)
     {
         // The post-increment yields the old count, so the first call fills row 0 and leaves
         // RowCount at 1.

@@ -9,8 +9,6 @@ namespace MivoVio;
 /// </summary>
 public sealed class CasterForm : Form
 {
-    private static readonly Color Green = Color.FromArgb(20, 130, 50);
-    private static readonly Color Red = Color.FromArgb(200, 30, 30);
     // Width of the full-width rows; the swing table needs about 680.
     private const int W = 700;
 
@@ -29,7 +27,7 @@ public sealed class CasterForm : Form
     private readonly GroupBox grpSwing = new GroupBox { Text = "Swing", Size = new Size(W, 110) };
     private readonly Label[,] swingCells = new Label[2, 5];
     private readonly ProgressBar[] swingBars = new ProgressBar[2];
-    private readonly Label lblProblems = new Label { AutoSize = false, Size = new Size(W, 64), ForeColor = Red };
+    private readonly Label lblProblems = new Label { AutoSize = false, Size = new Size(W, 64), ForeColor = AlignmentReport.Red };
     private readonly ListBox lstAccepted = new ListBox { Size = new Size(W - 24, 96), IntegralHeight = false };
     private readonly Label[] lblCaster = new Label[2];
     private readonly Label[] lblSai = new Label[2];
@@ -215,7 +213,7 @@ public sealed class CasterForm : Form
         label.Text = AlignmentView.FormatDeg(value);
         label.ForeColor = value == null ? SystemColors.GrayText
             : s == null ? Color.Black
-            : s.Contains(value.Value) ? Green : Red;
+            : s.Contains(value.Value) ? AlignmentReport.Green : AlignmentReport.Red;
     }
 
     private static int Percent(double fraction) => (int)Math.Round(Math.Clamp(fraction, 0, 1) * 100);

@@ -62,13 +62,13 @@ public sealed class SettingsForm : Form
 
         GroupBox grpBus = Group("Sensor interface");
         TableLayoutPanel busGrid = Grid(grpBus);
-        Row(busGrid, "Interface", cboInterface);
-        Row(busGrid, "Port", cboPort);
-        Row(busGrid, "Baud rate", nudBaud);
-        Row(busGrid, "", lblBaudHint);
-        Row(busGrid, "FTDI frame gap (ms)", nudGap);
-        Row(busGrid, "FTDI echo timeout (ms)", nudEcho);
-        Row(busGrid, "", chkAutoConnect);
+        AppSettingsForm.Row(busGrid, "Interface", cboInterface);
+        AppSettingsForm.Row(busGrid, "Port", cboPort);
+        AppSettingsForm.Row(busGrid, "Baud rate", nudBaud);
+        AppSettingsForm.Row(busGrid, "", lblBaudHint);
+        AppSettingsForm.Row(busGrid, "FTDI frame gap (ms)", nudGap);
+        AppSettingsForm.Row(busGrid, "FTDI echo timeout (ms)", nudEcho);
+        AppSettingsForm.Row(busGrid, "", chkAutoConnect);
 
         GroupBox grpAddr = Group("Sensor addresses");
         TableLayoutPanel addrGrid = Grid(grpAddr);
@@ -80,15 +80,15 @@ public sealed class SettingsForm : Form
             // Index 0 is "none", so address n sits at index n + 1.
             c.SelectedIndex = settings.Addresses?.ElementAtOrDefault(i) is int addr ? addr + 1 : 0;
             cboAddress[i] = c;
-            Row(addrGrid, WheelInfo.Names[i], c);
+            AppSettingsForm.Row(addrGrid, WheelInfo.Names[i], c);
         }
 
         GroupBox grpMeasure = Group("Measurement");
         TableLayoutPanel measureGrid = Grid(grpMeasure);
-        Row(measureGrid, "Runout compensation", cboComp);
-        Row(measureGrid, "", chkManage);
-        Row(measureGrid, "Auto update interval (ms)", nudInterval);
-        Row(measureGrid, "Reply timeout (ms)", nudTimeout);
+        AppSettingsForm.Row(measureGrid, "Runout compensation", cboComp);
+        AppSettingsForm.Row(measureGrid, "", chkManage);
+        AppSettingsForm.Row(measureGrid, "Auto update interval (ms)", nudInterval);
+        AppSettingsForm.Row(measureGrid, "Reply timeout (ms)", nudTimeout);
 
         GroupBox grpTest = Group("Write/Read test");
         TableLayoutPanel testGrid = Grid(grpTest);
@@ -213,13 +213,5 @@ public sealed class SettingsForm : Form
         TableLayoutPanel grid = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Location = new Point(10, 20) };
         group.Controls.Add(grid);
         return grid;
-    }
-
-    private static void Row(TableLayoutPanel grid, string label, Control c)
-    {
-        // The post-increment yields the old count, so the first call fills row 0.
-        int row = grid.RowCount++;
-        grid.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Left, Margin = new Padding(3, 6, 8, 3) }, 0, row);
-        grid.Controls.Add(c, 1, row);
     }
 }
