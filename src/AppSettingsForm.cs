@@ -68,7 +68,7 @@ public sealed class AppSettingsForm : Form
             : "Logging to file is off.";
 
         GroupBox grpLog = new GroupBox { Text = "Log file", AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10), Dock = DockStyle.Top };
-        TableLayoutPanel logGrid = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Dock = DockStyle.Top };
+        TableLayoutPanel logGrid = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Location = new Point(10, 20) };
         logGrid.Controls.Add(chkLog, 0, 0); logGrid.SetColumnSpan(chkLog, 2);
         logGrid.Controls.Add(txtLogPath, 0, 1);
         logGrid.Controls.Add(btnBrowse, 1, 1);
@@ -93,7 +93,7 @@ public sealed class AppSettingsForm : Form
         CancelButton = btnCancel;
 
         // All content takes the full width of the dialog.
-        TableLayoutPanel root = new TableLayoutPanel { ColumnCount = 1, AutoSize = true, Dock = DockStyle.Top };
+        TableLayoutPanel root = new TableLayoutPanel { ColumnCount = 1, AutoSize = true };
         root.Controls.Add(grpGeneral, 0, 0);
         root.Controls.Add(grpWorkshop, 0, 1);
         root.Controls.Add(grpLog, 0, 2);
