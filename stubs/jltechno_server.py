@@ -64,8 +64,7 @@ class Handler(BaseHTTPRequestHandler):
         self.send_header("Content-Type", ctype)
         self.send_header("Content-Length", str(len(data)))
         self.end_headers()
-        if self.command != "HEAD":
-            self.wfile.write(data)
+        self.wfile.write(data)
 
     def do_GET(self):
         url = urlsplit(self.path)
@@ -79,8 +78,6 @@ class Handler(BaseHTTPRequestHandler):
         m = MODELS.get(model_id)
         self.send_body(200, model_page(m) if m else not_found_page(model_id))
 
-    do_HEAD = do_GET
-
     def log_message(self, fmt, *args):
         sys.stderr.write("%s %s\n" % (self.address_string(), fmt % args))
 
@@ -89,9 +86,8 @@ def main():
     ap = argparse.ArgumentParser(description="Stand-in for www.jltechno.com alignment_specs.php pages.")
     ap.add_argument("--host", default="127.0.0.1")
     ap.add_argument("--port", type=int, default=80)
-    ap.add_argument("--data", default=DATA_FILE, help="models JSON file (default: %(default)s)")
     args = ap.parse_args()
-    with open(args.data, encoding="utf-8") as f:
+    with open(DATA_FILE, encoding="utf-8") as f:
         MODELS.update(json.load(f))
     httpd = ThreadingHTTPServer((args.host, args.port), Handler)
     sys.stderr.write("jltechno stub: %d models, serving http://%s:%d%s?ModelID=...\n"

@@ -15,7 +15,7 @@ refuses; ptyioctl.so makes them succeed.) Pick the port in the program's
 settings (115200 baud). Creating a link under /dev needs root.
 
 Options: --port PATH, --addresses 0,1,2,3 (LF,RF,LR,RR; "-" = no head),
---noise DEG, -v (log traffic), and --NAME VALUE for any vehicle value below.
+-v (log traffic), and --NAME VALUE for any vehicle value below.
 Commands on standard input (end of input only stops reading them):
     steer DEG          steering angle, negative = steer left
     set NAME VALUE     change a vehicle value (names as in VEHICLE)
@@ -27,7 +27,6 @@ import argparse
 import errno
 import math
 import os
-import random
 import select
 import signal
 import sys
@@ -92,7 +91,6 @@ def sensor_values(pos, v):
 
 
 def mdeg(x):
-    x += random.uniform(-args.noise, args.noise) if args.noise else 0.0
     return max(-32768, min(32767, int(round(x * 1000)))) & 0xFFFF
 
 
@@ -265,7 +263,6 @@ def main():
     p.add_argument("--port", default="/dev/ttyUSB0", help="link to create (default /dev/ttyUSB0)")
     p.add_argument("--addresses", default="0,1,2,3",
                    help="head addresses LF,RF,LR,RR in hex, '-' = none (default 0,1,2,3)")
-    p.add_argument("--noise", type=float, default=0.0, help="noise amplitude, deg (default 0)")
     p.add_argument("-v", "--verbose", action="store_true", help="log traffic to stderr")
     for name, value in VEHICLE.items():
         p.add_argument("--" + name, type=float, default=value, metavar="DEG",
