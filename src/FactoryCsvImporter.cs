@@ -82,7 +82,8 @@ public static class FactoryCsvImporter
                 Set(axle + "Toe.L", per);
                 Set(axle + "Toe.R", per?.Clone());
             }
-            if (code != "0")
+            // The note is added only when a toe spec was converted from a linear unit.
+            if (code != "0" && (v.Limits.ContainsKey("FrontTotalToe") || v.Limits.ContainsKey("RearTotalToe")))
                 notes.Add(FormattableString.Invariant($"Toe converted to degrees at {ReferenceDiameterIn} in reference diameter; individual toe = total / 2."));
             v.Notes = string.Join(" ", notes);
             // For example, record 42 becomes "F0042". Without an index a random GUID is used, so

@@ -217,7 +217,10 @@ public sealed class MainForm : Form
         if (bridge.IsOpen)
         {
             StopAuto();
-            await Task.Run(() => bridge.Close());
+            // A read still running finishes first, so the port is not closed under it.
+            await readGate.WaitAsync();
+            try { await Task.Run(() => bridge.Close()); }
+            finally { readGate.Release(); }
             UpdateConnectionUi();
         }
         else

@@ -708,6 +708,7 @@ public sealed class VehicleForm : Form
         }
         db.FilePath = Database.FilePath; // saved with Select
         Database = db;
+        autoFilled.Clear();
         Modified = true;
         RefreshLists(null);
     }
@@ -771,6 +772,8 @@ public sealed class VehicleForm : Form
                 existing.Limits = imported.Limits;
                 existing.Source = imported.Source;
                 existing.Notes = imported.Notes;
+                // The imported values are database-provided, so earlier auto-fill marks go.
+                autoFilled.RemoveWhere(k => k.StartsWith(existing.Id + "|", StringComparison.Ordinal));
                 Modified = true;
                 txtFilter.Text = "";
                 RefreshLists(existing);
@@ -835,11 +838,13 @@ public sealed class VehicleForm : Form
         if (answer == DialogResult.Cancel) return;
         // No merges by Id: existing vehicles with an imported Id are removed first, then all
         // imports are added at the end.
-        if (answer == DialogResult.Yes) Database.Vehicles = vehicles;
+        // Auto-fill marks of replaced vehicles go with them, so the imported values stay.
+        if (answer == DialogResult.Yes) { Database.Vehicles = vehicles; autoFilled.Clear(); }
         else
         {
             var ids = vehicles.Select(v => v.Id).ToHashSet();
             Database.Vehicles.RemoveAll(v => ids.Contains(v.Id));
+            autoFilled.RemoveWhere(k => ids.Any(id => k.StartsWith(id + "|", StringComparison.Ordinal)));
             Database.Vehicles.AddRange(vehicles);
         }
         Modified = true;
@@ -857,11 +862,13 @@ public sealed class VehicleForm : Form
             InitialDirectory = Path.GetDirectoryName(Database.SavePath)
         };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        // Save writes to FilePath, so it is set first.
+        // Save writes to FilePath, so it is set first, and set back when the save fails.
+        var previousPath = Database.FilePath;
         Database.FilePath = dialog.FileName;
         try { Database.Save(); }
         catch (Exception ex)
         {
+            Database.FilePath = previousPath;
             MessageBox.Show(this, "Saving failed:\n" + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }

@@ -30,6 +30,7 @@ public class ImporterTests : SettingsFolder
         Assert.Equal(0.25, v.Get("ThrustAngle")!.Max, 4);
         Assert.Null(v.Get("RearTotalToe"));
         Assert.Contains("read as " + unit, v.Notes);
+        Assert.Equal(code is "1" or "2", v.Notes.Contains("Toe converted"));
         if (frontTotal is { } t)
         {
             Assert.Equal(t, v.Get("FrontTotalToe")!.Ideal, 3);
