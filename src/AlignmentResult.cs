@@ -47,7 +47,7 @@ public sealed class AlignmentResult
             var h = heads[i];
             if (h is null || !h.Usable) return null;
             var t = select(h);
-            return (t is not null && t.Valid) ? t.Degrees : (double?)null;
+            return (t is not null && t.Valid) ? t.Degrees : null;
         }
 
         for (int i = 0; i < 4; i++)
@@ -58,8 +58,7 @@ public sealed class AlignmentResult
 
         var lc = Get(0, h => h.CrossToe); var rc = Get(1, h => h.CrossToe);
         var ll = Get(0, h => h.LongToe);  var rl = Get(1, h => h.LongToe);
-        // fl and fr hold the rear heads' long toe (indices 2 and 3), not front values.
-        var fl = Get(2, h => h.LongToe);  var fr = Get(3, h => h.LongToe);
+        var rearLeft = Get(2, h => h.LongToe); var rearRight = Get(3, h => h.LongToe);
 
         // When both front toes are computed, Toe[0] + Toe[1] always equals FrontTotalToe.
         r.FrontTotalToe = (lc, rc) is ({ } c1, { } c2) ? c1 + c2 : null;
@@ -70,12 +69,12 @@ public sealed class AlignmentResult
         r.Toe[1] = (lc, rc, ll, rl) is ({ } a1, { } b1, { } l1, { } r1) ? (a1 + b1 - l1 + r1) / 2 : null;
         // Rear toe builds on front toe, so these lines must follow the front ones. They stay null
         // whenever either front cross toe is missing.
-        r.Toe[2] = (r.Toe[0], ll, fl) is ({ } t2, { } l2, { } x2) ? t2 - l2 + x2 : null;
-        r.Toe[3] = (r.Toe[1], rl, fr) is ({ } t3, { } r3, { } x3) ? t3 - r3 + x3 : null;
+        r.Toe[2] = (r.Toe[0], ll, rearLeft) is ({ } t2, { } l2, { } x2) ? t2 - l2 + x2 : null;
+        r.Toe[3] = (r.Toe[1], rl, rearRight) is ({ } t3, { } r3, { } x3) ? t3 - r3 + x3 : null;
         r.RearTotalToe = (r.Toe[2], r.Toe[3]) is ({ } rt2, { } rt3) ? rt2 + rt3 : null;
 
         // Thrust uses only the rear long toe, so it needs no front head.
-        r.ThrustAngle = (fl, fr) is ({ } tl, { } tr) ? (tl - tr) / 2 : null;
+        r.ThrustAngle = (rearLeft, rearRight) is ({ } tl, { } tr) ? (tl - tr) / 2 : null;
         r.Setback     = (lc, rc, ll, rl) is ({ } sa, { } sb, { } sl, { } sr) ? (sb - sa + sl - sr) / 2 : null;
 
         r.SteerAhead  = (r.Toe[0], r.Toe[1]) is ({ } st0, { } st1) ? (st0 - st1) / 2 : null;
