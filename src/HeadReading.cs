@@ -96,8 +96,8 @@ public sealed class HeadReading
 
         // Value fields are big-endian two's complement; for example, bytes FC 18 give -1000, which
         // is -1.000°.
-        static int Signed(int o, ref byte[] a) => (short)((a[o] << 8) | a[o + 1]);
-        static int Word(int o, ref byte[] a) => (a[o] << 8) | a[o + 1];
+        static int Signed(int o, byte[] a) => (short)((a[o] << 8) | a[o + 1]);
+        static int Word(int o, byte[] a) => (a[o] << 8) | a[o + 1];
 
         int n = bytes.Length;
         // Below 22 bytes nothing is decoded and CrcOk stays false.
@@ -119,12 +119,10 @@ public sealed class HeadReading
         else if (frameError)
             err = "UART frame error";
 
-        int status = Word(0, ref bytes);
-
         // Values are filled even when the CRC or frame check failed, so only Usable says whether
         // to rely on them. Rotation needs 26 bytes so that bytes 22..23 never fall inside the
         // trailing CRC.
-        var decoded = new HeadReading
+        return new HeadReading
         {
             Address = address,
             RawLine = line,
@@ -132,15 +130,13 @@ public sealed class HeadReading
             ByteCount = n,
             CrcOk = crc,
             Error = err,
-            Status = status,
-            RotationRaw = n >= 26 ? Word(22, ref bytes) : null,
-            LongToe = new TransducerValue("L.Toe",   Signed(4, ref bytes),  Word(2, ref bytes),  (ToeFlags(Word(2, ref bytes))   & ErrorMask) == 0),
-            CrossToe = new TransducerValue("C.Toe",  Signed(8, ref bytes),  Word(6, ref bytes),  (ToeFlags(Word(6, ref bytes))   & ErrorMask) == 0),
-            Camber = new TransducerValue("Camber",   Signed(12, ref bytes), Word(10, ref bytes), (InclinometerFlags(Word(10, ref bytes)) & ErrorMask) == 0),
-            Caster = new TransducerValue("Caster",   Signed(16, ref bytes), Word(14, ref bytes), (InclinometerFlags(Word(14, ref bytes)) & ErrorMask) == 0),
+            Status = Word(0, bytes),
+            RotationRaw = n >= 26 ? Word(22, bytes) : null,
+            LongToe = new TransducerValue("L.Toe",   Signed(4, bytes),  Word(2, bytes),  (ToeFlags(Word(2, bytes))   & ErrorMask) == 0),
+            CrossToe = new TransducerValue("C.Toe",  Signed(8, bytes),  Word(6, bytes),  (ToeFlags(Word(6, bytes))   & ErrorMask) == 0),
+            Camber = new TransducerValue("Camber",   Signed(12, bytes), Word(10, bytes), (InclinometerFlags(Word(10, bytes)) & ErrorMask) == 0),
+            Caster = new TransducerValue("Caster",   Signed(16, bytes), Word(14, bytes), (InclinometerFlags(Word(14, bytes)) & ErrorMask) == 0),
         };
-
-        return decoded;
     }
 
     // ---- error-mask translation ----

@@ -9,7 +9,7 @@ public sealed class TransducerValue(string name, int raw, int flag, bool valid)
     /// <summary>
     /// Millidegrees to degrees. Example: Raw 1250 gives 1.25°.
     /// </summary>
-    public double Degrees => Raw * 0.001;
+    public double Degrees => Raw * HeadReading.DegreesPerUnit;
     public int Flag { get; } = flag;
     public bool Valid { get; } = valid;
 }
