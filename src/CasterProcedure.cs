@@ -420,8 +420,8 @@ public sealed class CasterProcedure
             w.Captured = true;
             w.Hold = 1;
             w.Problem = null;
-            var sign = i == 0 ? lf : -lf;
-            Accepted?.Invoke($"{WheelInfo.Names[i]} stored at {sign:+0.00;-0.00}° ({w.Timer.Samples.Count} readings)");
+            var turn = i == 0 ? lf : -lf;
+            Accepted?.Invoke($"{WheelInfo.Names[i]} stored at {turn:+0.00;-0.00}° ({w.Timer.Samples.Count} readings)");
         }
 
         // ResetStep clears captures and LastValidTurn, so both wheels are held again for the right
@@ -450,15 +450,15 @@ public sealed class CasterProcedure
     {
         // While centering, only long-toe and sensor-presence messages are kept; camber and pitch
         // problems are dropped.
-        Problems.RemoveAll(additionallNotNeeded);
-        static bool additionallNotNeeded(string s) => !s.Contains("long toe") && !s.Contains("no sensor");
+        Problems.RemoveAll(NotNeeded);
+        static bool NotNeeded(string s) => !s.Contains("long toe") && !s.Contains("no sensor");
 
         for (var i = 0; i < 2; i++)
         {
             if (longToe[i] is { } lt)
             {
-                var raw = lt - baseL[i];
-                Wheels[i].Turn = i == 0 ? raw : -raw;
+                var rawDelta = lt - baseL[i];
+                Wheels[i].Turn = i == 0 ? rawDelta : -rawDelta;
             }
 
             Wheels[i].Diff = null;
@@ -466,10 +466,10 @@ public sealed class CasterProcedure
 
         // Both wheels must read this frame, so the mean never uses a stale Turn.
         bool readable = longToe[0] is not null && longToe[1] is not null;
-        // Example: Turns 0.6 and -0.2 give 0.2, inside the 1° StraightTolerance.
+        // Example: Turns 0.6 and -0.2 give 0.2, inside the 1° CenterTolerance.
         StepValue = readable ? (Wheels[0].Turn!.Value + Wheels[1].Turn!.Value) / 2 : null;
         HoldState state = readable
-            ? (Math.Abs(StepValue!.Value) <= StraightTolerance ? HoldState.Inside : HoldState.Outside)
+            ? (Math.Abs(StepValue!.Value) <= CenterTolerance ? HoldState.Inside : HoldState.Outside)
             : HoldState.Invalid;
         // No rows are banked; this step only confirms that the wheels are back at center.
         var accepted = stepTimer.Update(state, now, CenterHold);
