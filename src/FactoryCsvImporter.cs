@@ -36,7 +36,7 @@ public static class FactoryCsvImporter
             // Returns "" for a missing column or a row shorter than the header.
             string S(string name) { int i = header.FindIndex(h => h.Equals(name, StringComparison.OrdinalIgnoreCase)); return i < 0 || i >= r.Count ? "" : r[i].Trim(); }
             double? F(string name) => double.TryParse(S(name).Replace(',', '.'), NumberStyles.Float,
-                CultureInfo.InvariantCulture, out var v) ? v : (double?)null;
+                CultureInfo.InvariantCulture, out var v) ? v : null;
             // A blank line comes back from ReadRecords as a single empty field, so it is dropped
             // here.
             if (r.Count < 2 || r.All(string.IsNullOrWhiteSpace)) continue;
@@ -46,14 +46,14 @@ public static class FactoryCsvImporter
             {
                 if (spec != null) v.Limits[key] = spec;
             }
-            foreach (var (side, z) in new[] { ("L", "FL"), ("R", "FR") })
+            foreach (var (side, wheel) in new[] { ("L", "FL"), ("R", "FR") })
             {
-                Set("FrontCamber." + side, SpecFrom2(F(z + " camber deg"), F(z + " camber +tol deg"), F(z + " camber -tol deg")));
-                Set("FrontCaster." + side, SpecFrom2(F(z + " caster deg"), F(z + " caster +tol deg"), F(z + " caster -tol deg")));
-                Set("FrontSAI." + side, SpecFrom2(F(z + " SAI deg"), F(z + " SAI +tol deg"), F(z + " SAI -tol deg")));
+                Set("FrontCamber." + side, SpecFrom(F(wheel + " camber deg"), F(wheel + " camber +tol deg"), F(wheel + " camber -tol deg")));
+                Set("FrontCaster." + side, SpecFrom(F(wheel + " caster deg"), F(wheel + " caster +tol deg"), F(wheel + " caster -tol deg")));
+                Set("FrontSAI." + side, SpecFrom(F(wheel + " SAI deg"), F(wheel + " SAI +tol deg"), F(wheel + " SAI -tol deg")));
             }
             // One rear camber value for both rear wheels.
-            var rearCamber = SpecFrom2(F("Rear camber deg"), F("Rear camber +tol deg"), F("Rear camber -tol deg"));
+            var rearCamber = SpecFrom(F("Rear camber deg"), F("Rear camber +tol deg"), F("Rear camber -tol deg"));
             Set("RearCamber.L", rearCamber);
             Set("RearCamber.R", rearCamber?.Clone());
 
@@ -76,9 +76,9 @@ public static class FactoryCsvImporter
                 var t = ToeDeg(total, code); var pl = ToeDeg(plus, code); var mi = ToeDeg(minus, code);
                 // With an unknown code the note is kept but no toe spec is stored.
                 if (t is null || pl is null || mi is null) continue;
-                Set(axle + "TotalToe", SpecFrom2(t, pl, mi));
+                Set(axle + "TotalToe", SpecFrom(t, pl, mi));
                 // Example: total 0.2 +0.1/-0.1 gives each wheel 0.1 +0.05/-0.05.
-                var per = SpecFrom2(t / 2, pl / 2, mi / 2);
+                var per = SpecFrom(t / 2, pl / 2, mi / 2);
                 Set(axle + "Toe.L", per);
                 Set(axle + "Toe.R", per?.Clone());
             }
@@ -152,8 +152,8 @@ public static class FactoryCsvImporter
     }
 
     /// <summary>Nominal with plus/minus tolerance magnitudes; null unless all three are present.</summary>
-    internal static AngleSpec? SpecFrom2(double? nom, double? plus, double? minus)
-    { if (nom is { } n && plus is not null && minus is not null) return new AngleSpec { Ideal = Math.Round(n, 4), TolMinus = Math.Round(Math.Abs((double)minus), 4), TolPlus = Math.Round(Math.Abs((double)plus), 4) }; return null; }
+    internal static AngleSpec? SpecFrom(double? nom, double? plus, double? minus) =>
+        nom is { } n && plus is { } p && minus is { } m ? new AngleSpec { Ideal = Math.Round(n, 4), TolMinus = Math.Round(Math.Abs(m), 4), TolPlus = Math.Round(Math.Abs(p), 4) } : null;
 
     internal static AngleSpec? Delta(double? tol) => tol is { } t ? new AngleSpec { TolMinus = Math.Round(Math.Abs(t), 4), TolPlus = Math.Round(Math.Abs(t), 4) } : null;
 }

@@ -111,11 +111,11 @@ public static class JltechnoImporter
         var variant = "";
         // Takes only a parenthesised group at the end of the text. It needs text before it, so a
         // make that is only "(X)" stays unchanged.
-        var m2 = Regex.Match(make, @"^(.*?)\s*(\([^)]*\))\s*$");
-        if (m2.Success && m2.Groups[1].Value.Length > 0)
+        var match = Regex.Match(make, @"^(.*?)\s*(\([^)]*\))\s*$");
+        if (match.Success && match.Groups[1].Value.Length > 0)
         {
-            make = m2.Groups[1].Value;
-            variant = m2.Groups[2].Value;
+            make = match.Groups[1].Value;
+            variant = match.Groups[2].Value;
         }
         v.Make = make.Trim();
         v.Model = string.Join(" ", new[] { model, years.Replace(" ", ""), variant }.Where(s => s.Length > 0));
@@ -159,7 +159,7 @@ public static class JltechnoImporter
         if (s.Length == 0 || s.Equals("N/A", StringComparison.OrdinalIgnoreCase)) return null;
         if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return d;
         // Anything else -> the shared angle parser.
-        return AngleText.TryParse(text, out d) ? d : (double?)null;
+        return AngleText.TryParse(text, out d) ? d : null;
     }
 
     /// <summary>The "MIN spec" alignment table.</summary>
