@@ -6,7 +6,7 @@ namespace MivoVio;
 public sealed class MainForm : Form
 {
     private readonly AppSettings settings;
-    private ISensorBus bridge;
+    private ISensorBus bus;
 
     private readonly AlignmentView view = new() { Dock = DockStyle.Fill };
     private readonly ListView headList = new();
@@ -171,8 +171,8 @@ public sealed class MainForm : Form
         btnVehicle.Click += (_, _) => OpenVehicles();
         mnuCaster.Click += (_, _) => OpenCaster();
 
-        bridge = SensorBusFactory.Create((BusKind)settings.Interface, settings);
-        bridge.LineLogged += OnBridgeLine;
+        bus = SensorBusFactory.Create((BusKind)settings.Interface, settings);
+        bus.LineLogged += OnBusLine;
 
         Load += (_, _) =>
         {
@@ -204,8 +204,8 @@ public sealed class MainForm : Form
         FormClosing += (_, _) =>
         {
             StopAuto();
-            bridge.LineLogged -= OnBridgeLine;
-            bridge.Dispose();
+            bus.LineLogged -= OnBusLine;
+            bus.Dispose();
             settings.Save();
             fileLog.Write($"{DateTime.Now:HH:mm:ss.fff} # program closed");
             fileLog.Dispose();
@@ -214,12 +214,12 @@ public sealed class MainForm : Form
 
     private async Task ToggleConnectionAsync()
     {
-        if (bridge.IsOpen)
+        if (bus.IsOpen)
         {
             StopAuto();
             // A read still running finishes first, so the port is not closed under it.
             await readGate.WaitAsync();
-            try { await Task.Run(() => bridge.Close()); }
+            try { await Task.Run(() => bus.Close()); }
             finally { readGate.Release(); }
             UpdateConnectionUi();
         }
@@ -236,13 +236,13 @@ public sealed class MainForm : Form
         string port = settings.PortName;
         int baud = settings.BaudRate;
         // The field can be replaced (ReplaceBus) while Open runs on the worker thread.
-        var bus = bridge;           // pin: the bus must not change while it is being opened
+        var pinned = bus;           // pin: the bus must not change while it is being opened
         bool opened = false;
-        lblConnection.Text = $"Connecting {port} ({bus.Kind})...";
+        lblConnection.Text = $"Connecting {port} ({pinned.Kind})...";
         btnConnect.Enabled = false;
         try
         {
-            await Task.Run(() => bus.Open(port, baud));
+            await Task.Run(() => pinned.Open(port, baud));
             opened = true;
             lblInfo.Text = "Connected. Use Read once or Auto update.";
         }
@@ -260,13 +260,13 @@ public sealed class MainForm : Form
             UpdateConnectionUi();
         }
         // Checked is set only when it is still off. Setting it fires StartAuto.
-        if (opened && bridge.IsOpen && settings.AutoUpdateOnConnect && !btnAuto.Checked)
+        if (opened && bus.IsOpen && settings.AutoUpdateOnConnect && !btnAuto.Checked)
             btnAuto.Checked = true;
     }
 
     private void UpdateConnectionUi()
     {
-        bool open = bridge.IsOpen;
+        bool open = bus.IsOpen;
         btnConnect.Text = open ? "Disconnect" : "Connect";
         btnRead.Enabled = open;
         btnAuto.Enabled = open;
@@ -276,13 +276,13 @@ public sealed class MainForm : Form
         // Unchecking fires CheckedChanged, which cancels the auto loop.
         if (!open && btnAuto.Checked) btnAuto.Checked = false;
         lblConnection.Text = open
-            ? $"Connected {bridge.PortName} ({bridge.Kind})"
-            : $"Disconnected ({settings.PortName}, {bridge.Kind})";
+            ? $"Connected {bus.PortName} ({bus.Kind})"
+            : $"Disconnected ({settings.PortName}, {bus.Kind})";
     }
 
     private async Task ReadAllAsync()
     {
-        if (!bridge.IsOpen) { lblInfo.Text = "Not connected."; return; }
+        if (!bus.IsOpen) { lblInfo.Text = "Not connected."; return; }
         // A zero timeout skips this read if one is still running, so the auto loop and the Read
         // button never queue up on the bus.
         if (!await readGate.WaitAsync(0)) return;     // previous read still running
@@ -313,14 +313,14 @@ public sealed class MainForm : Form
                     // Unassigned slots and, in front-only cycles, the rear slots 2 and 3 stay
                     // null.
                     if (address is not { } id || onlyFront && i >= 2) continue;
-                    string? reply = bridge.Query(Protocol.ReadCommand(id, 1), timeout);
+                    string? reply = bus.Query(Protocol.ReadCommand(id, 1), timeout);
                     // A timeout becomes a NoReply reading, so the row shows the failure instead of
                     // keeping an old value.
                     result[i] = reply == null ? HeadReading.NoReply(id) : HeadReading.Decode(id, reply);
                     // Mode handling runs only for heads that gave a usable reply.
                     if (manageModes && result[i] is { Usable: true } usable)
-                        modeKeeper.Apply(bridge, usable, compType, timeout,
-                                         m => OnBridgeLine("# " + m));
+                        modeKeeper.Apply(bus, usable, compType, timeout,
+                                         m => OnBusLine("# " + m));
                 }
                 return result;
             });
@@ -344,7 +344,7 @@ public sealed class MainForm : Form
             AppendLog("! " + ex.Message);
             // If the exception left the port closed, the auto loop is stopped and the menus are
             // disabled.
-            if (!bridge.IsOpen)
+            if (!bus.IsOpen)
             {
                 StopAuto();
                 UpdateConnectionUi();
@@ -358,7 +358,7 @@ public sealed class MainForm : Form
 
     private async Task InitializeSensorsAsync()
     {
-        if (!bridge.IsOpen) { lblInfo.Text = "Not connected."; return; }
+        if (!bus.IsOpen) { lblInfo.Text = "Not connected."; return; }
         var ids = settings.Addresses.Where(a => a != null).Select(a => a!.Value).ToList();
         if (ids.Count == 0) { lblInfo.Text = "No sensor IDs assigned. Open Settings."; return; }
         // Waits instead of skipping, so initialization runs right after any read in progress
@@ -369,8 +369,8 @@ public sealed class MainForm : Form
         {
             lblInfo.Text = "Initializing sensors...";
             int timeout = settings.ReplyTimeoutMs;
-            Action<string> log = m => OnBridgeLine("# " + m);
-            await Task.Run(() => SensorCommands.Initialize(bridge, ids, timeout, log));
+            Action<string> log = m => OnBusLine("# " + m);
+            await Task.Run(() => SensorCommands.Initialize(bus, ids, timeout, log));
             lblInfo.Text = "Sensors initialized (see log).";
             // Any stored caster/SAI result is dropped after initialization, and the log asks for a
             // new measurement.
@@ -383,7 +383,7 @@ public sealed class MainForm : Form
         }
         finally
         {
-            btnInit.Enabled = bridge.IsOpen;
+            btnInit.Enabled = bus.IsOpen;
             readGate.Release();
         }
     }
@@ -392,14 +392,14 @@ public sealed class MainForm : Form
     /// re-armed on the next read.</summary>
     private async Task RestartCompensationAsync()
     {
-        if (!bridge.IsOpen) return;
+        if (!bus.IsOpen) return;
         var ids = settings.Addresses.Where(a => a != null).Select(a => a!.Value).ToList();
         await readGate.WaitAsync();
         try
         {
             int timeout = settings.ReplyTimeoutMs;
-            Action<string> log = m => OnBridgeLine("# " + m);
-            await Task.Run(() => SensorCommands.RestartCompensation(bridge, ids, timeout, log));
+            Action<string> log = m => OnBusLine("# " + m);
+            await Task.Run(() => SensorCommands.RestartCompensation(bus, ids, timeout, log));
             // The mode keeper is reset so it starts over on the next read.
             modeKeeper.Reset();
             lblInfo.Text = "Compensation reset; it is re-armed on the next read.";
@@ -419,7 +419,7 @@ public sealed class MainForm : Form
     {
         // Only one auto loop may run. Any earlier one is cancelled first.
         CancelAuto();
-        if (!bridge.IsOpen) { btnAuto.Checked = false; return; }
+        if (!bus.IsOpen) { btnAuto.Checked = false; return; }
         var cts = new CancellationTokenSource();
         autoCts = cts;
         btnRead.Enabled = false;
@@ -434,7 +434,7 @@ public sealed class MainForm : Form
         // loop started later is not affected.
         autoCts = null;
         oldCts?.Cancel();
-        btnRead.Enabled = bridge.IsOpen;
+        btnRead.Enabled = bus.IsOpen;
     }
 
     private void StopAuto()
@@ -445,7 +445,7 @@ public sealed class MainForm : Form
 
     private async Task AutoLoopAsync(CancellationToken token)
     {
-        while (!token.IsCancellationRequested && bridge.IsOpen)
+        while (!token.IsCancellationRequested && bus.IsOpen)
         {
             long t0 = Environment.TickCount64;
             await ReadAllAsync();
@@ -498,7 +498,7 @@ public sealed class MainForm : Form
 
     private void OpenCaster()
     {
-        if (!bridge.IsOpen)
+        if (!bus.IsOpen)
         {
             MessageBox.Show(this, "Connect to the sensors first.", Text, MessageBoxButtons.OK,
                             MessageBoxIcon.Information);
@@ -666,21 +666,21 @@ public sealed class MainForm : Form
         // Auto update is stopped while the settings dialog is open because the dialog receives the
         // live bus. It is restored at the end only if it was on.
         StopAuto();
-        using var dlg = new SettingsForm(settings.Clone(), bridge);
+        using var dlg = new SettingsForm(settings.Clone(), bus);
         if (dlg.ShowDialog(this) == DialogResult.OK)
         {
             bool interfaceChanged = dlg.Result.Interface != settings.Interface;
             bool needReopen = interfaceChanged
                 || !string.Equals(dlg.Result.PortName, settings.PortName, StringComparison.OrdinalIgnoreCase)
                 || dlg.Result.BaudRate != settings.BaudRate;
-            bool wasOpen = bridge.IsOpen;
+            bool wasOpen = bus.IsOpen;
             settings.CopyFrom(dlg.Result);
             settings.Save();
             // A new interface needs a new bus object. Otherwise only the FTDI timing values are
             // pushed to the running bus.
             if (interfaceChanged)
                 ReplaceBus();
-            else if (bridge is FtdiBus ftdi)
+            else if (bus is FtdiBus ftdi)
             {
                 ftdi.ReplyGapMs = settings.FtdiGapMs;
                 ftdi.EchoTimeoutMs = settings.FtdiEchoTimeoutMs;
@@ -693,24 +693,24 @@ public sealed class MainForm : Form
             // again only when AutoUpdateOnConnect is set.
             if (needReopen && wasOpen)
             {
-                bridge.Close();
+                bus.Close();
                 _ = ConnectAsync(showErrors: true);
                 return;
             }
         }
-        if (autoWasOn && bridge.IsOpen) btnAuto.Checked = true;
+        if (autoWasOn && bus.IsOpen) btnAuto.Checked = true;
     }
 
-    /// <summary>Swaps the running serial bridge for the configured interface (SerialPort or FTDI).</summary>
+    /// <summary>Swaps the running serial bus for the configured interface (SerialPort or FTDI).</summary>
     private void ReplaceBus()
     {
         // The handler is detached before disposal so the old bus cannot log into the window
         // afterwards.
-        bridge.LineLogged -= OnBridgeLine;
-        bridge.Dispose();
-        bridge = SensorBusFactory.Create((BusKind)settings.Interface, settings);
-        bridge.LineLogged += OnBridgeLine;
-        AppendLog("-- interface: " + bridge.Kind);
+        bus.LineLogged -= OnBusLine;
+        bus.Dispose();
+        bus = SensorBusFactory.Create((BusKind)settings.Interface, settings);
+        bus.LineLogged += OnBusLine;
+        AppendLog("-- interface: " + bus.Kind);
     }
 
     private void LoadVehicles()
@@ -767,7 +767,7 @@ public sealed class MainForm : Form
         view.Invalidate();
     }
 
-    private void OnBridgeLine(string line)
+    private void OnBusLine(string line)
     {
         // LineLogged is also raised from the Task.Run worker, so the line is marshalled to the UI
         // thread. Before the handle exists or after disposal, nothing is logged.

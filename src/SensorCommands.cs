@@ -50,20 +50,20 @@ public static class SensorCommands
         /// </summary>
         private readonly Dictionary<(int Address, int Command), long> lastWrite = new();
 
-        public void Apply(ISensorBus bridge, HeadReading reading, int compensationType, int timeoutMs, Action<string> log)
+        public void Apply(ISensorBus bus, HeadReading reading, int compensationType, int timeoutMs, Action<string> log)
         {
             // Unusable readings cause no writes at all.
             if (!reading.Usable) return;
             int addr = reading.Address;
             // Bit 15 must be set and bits 14 and 12 clear; otherwise cmd 7 is rewritten.
             if ((reading.Status & 0xD000) != 0x8000)
-                Send(bridge, addr, 7, [0x80, 0, 1], timeoutMs, log);
+                Send(bus, addr, 7, [0x80, 0, 1], timeoutMs, log);
             // Out-of-range types are clamped, so -1 uses mode 0 and 7 uses mode 3.
             var mode = CompModes[Math.Clamp(compensationType, 0, CompModes.Length - 1)];
             // For example, mode 0 needs status & 0x30 == 0x10, and mode 2 needs status & 0x38 ==
             // 0x08.
             if ((reading.Status & mode.Clear) != mode.Set)
-                Send(bridge, addr, 6, [mode.Byte], timeoutMs, log);
+                Send(bus, addr, 6, [mode.Byte], timeoutMs, log);
         }
 
         /// <summary>
@@ -71,14 +71,14 @@ public static class SensorCommands
         /// </summary>
         public void Reset() => lastWrite.Clear();
 
-        private void Send(ISensorBus bridge, int address, int command, byte[] payload, int timeoutMs, Action<string> log)
+        private void Send(ISensorBus bus, int address, int command, byte[] payload, int timeoutMs, Action<string> log)
         {
             long now = Environment.TickCount64;
             // The time is stored before writing, so a failed write also blocks retries for 1000
             // ms.
             if (lastWrite.TryGetValue((address, command), out long last) && now - last < 1000) return;
             lastWrite[(address, command)] = now;
-            SensorCommands.Write(bridge, address, command, payload, timeoutMs, out string detail);
+            SensorCommands.Write(bus, address, command, payload, timeoutMs, out string detail);
             log($"{address:X}: mode cmd {command}: {detail}");
         }
     }
@@ -134,10 +134,10 @@ public static class SensorCommands
 
     /// <summary>Sends one write and reports what happened. Success is an echo
     /// whose words match what was sent in their low 8 bits.</summary>
-    public static bool Write(ISensorBus bridge, int address, int command, IReadOnlyList<byte> payload, int timeoutMs, out string detail)
+    public static bool Write(ISensorBus bus, int address, int command, IReadOnlyList<byte> payload, int timeoutMs, out string detail)
     {
         string cmd = BuildWrite(address, command, payload, true);
-        string reply = bridge.Query(cmd, timeoutMs);
+        string reply = bus.Query(cmd, timeoutMs);
         bool ok = false;
         // A missing or unparseable reply leaves ok false.
         if (reply is not null && Protocol.TryParseLine(reply, out var echo)
@@ -153,23 +153,23 @@ public static class SensorCommands
     }
 
     /// <summary>Restarts compensation by writing cmd 6 = 01 to each address.</summary>
-    public static void RestartCompensation(ISensorBus bridge, IEnumerable<int> addresses, int timeoutMs, Action<string> log)
+    public static void RestartCompensation(ISensorBus bus, IEnumerable<int> addresses, int timeoutMs, Action<string> log)
     {
         foreach (int address in addresses)
         {
             // The result is ignored; a failure shows only in the log.
-            Write(bridge, address, 6, [1], timeoutMs, out string detail);
+            Write(bus, address, 6, [1], timeoutMs, out string detail);
             log($"{address:X}: reset cmd 6: {detail}");
         }
     }
 
     /// <summary>Identifies each address, then writes its configuration, then
     /// releases the heads with a broadcast reset.</summary>
-    public static void Initialize(ISensorBus bridge, IEnumerable<int> addresses, int timeoutMs, Action<string> log)
+    public static void Initialize(ISensorBus bus, IEnumerable<int> addresses, int timeoutMs, Action<string> log)
     {
         foreach (int address in addresses)
         {
-            string id = bridge.Query(Protocol.ReadCommand(address, 0), timeoutMs);
+            string id = bus.Query(Protocol.ReadCommand(address, 0), timeoutMs);
             // A head that does not answer identify gets no configuration writes.
             if (id is null)
             {
@@ -180,14 +180,14 @@ public static class SensorCommands
             // A failed write does not stop the remaining setup writes.
             foreach (var w in SetupWrites)
             {
-                Write(bridge, address, w.Command, w.Data, timeoutMs, out string detail);
+                Write(bus, address, w.Command, w.Data, timeoutMs, out string detail);
                 log($"{address:X}: write cmd {w.Command}: {detail}");
             }
         }
         // Address 15 with cmd 5 and one zero byte, without CRC, gives "1F5 000"; it is sent even
         // when every address was skipped.
         string reset = BuildWrite(15, 5, new byte[1], false);
-        string reply = bridge.Query(reset, timeoutMs);
+        string reply = bus.Query(reset, timeoutMs);
         log($"broadcast {reset}  -> {reply ?? "no reply"}");
         log("Initialize done. Keep polling (Auto update) so the heads see an active host.");
     }
