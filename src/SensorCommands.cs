@@ -25,7 +25,7 @@ public static class SensorCommands
     //   3 = none.
     // Per mode: the cmd 6 byte, then the expected status bits and the mask
     // they are checked under.
-    private static readonly (byte Byte, int Set, int Clear)[] CompModes =
+    private static readonly (byte Byte, int Set, int Mask)[] CompModes =
     [
         (17, 16, 48),   // 0 Pro-Comp 3 pt  = 0x11
         (33, 32, 48),   // 1 2 pt rotation  = 0x21
@@ -62,7 +62,7 @@ public static class SensorCommands
             var mode = CompModes[Math.Clamp(compensationType, 0, CompModes.Length - 1)];
             // For example, mode 0 needs status & 0x30 == 0x10, and mode 2 needs status & 0x38 ==
             // 0x08.
-            if ((reading.Status & mode.Clear) != mode.Set)
+            if ((reading.Status & mode.Mask) != mode.Set)
                 Send(bus, addr, 6, [mode.Byte], timeoutMs, log);
         }
 
