@@ -92,8 +92,8 @@ public sealed class AlignmentReport
         using var fSmall = new Font("Segoe UI", 8);
         using var pen = new Pen(Color.FromArgb(160, 160, 160));
         using var fill = new SolidBrush(Color.FromArgb(235, 238, 242));
-        var ink = System.Drawing.Brushes.Black;
-        var muted = System.Drawing.Brushes.DimGray;
+        var ink = Brushes.Black;
+        var muted = Brushes.DimGray;
 
         float x0 = area.Left;
         float y = area.Top;
@@ -212,8 +212,8 @@ public sealed class AlignmentReport
         {
             // The left line covers 40 % of the width and the right one starts at 55 %, leaving a
             // 15 % gap.
-            g.DrawLine(System.Drawing.Pens.Black, x0, sigY, x0 + w * 0.4f, sigY);
-            g.DrawLine(System.Drawing.Pens.Black, x0 + w * 0.55f, sigY, x0 + w, sigY);
+            g.DrawLine(Pens.Black, x0, sigY, x0 + w * 0.4f, sigY);
+            g.DrawLine(Pens.Black, x0 + w * 0.55f, sigY, x0 + w, sigY);
             string tech = string.IsNullOrWhiteSpace(Workshop?.Technician) ? "Technician" : "Technician: " + Workshop.Technician.Trim();
             g.DrawString(tech, fSmall, muted, x0, sigY + 3);
             g.DrawString("Customer / notes", fSmall, muted, x0 + w * 0.55f, sigY + 3);
@@ -222,17 +222,14 @@ public sealed class AlignmentReport
 
     static void DrawField(Graphics g, string label, string value, Font fLabel, Font fValue, float x, ref float y)
     {
-        g.DrawString(label + ":", fLabel, muted(), x, y);
+        g.DrawString(label + ":", fLabel, Brushes.DimGray, x, y);
         // Values start a fixed 160 units after the label's left edge, so every label has to fit
         // within that width.
-        g.DrawString(value, fValue, ink(), x + 160, y);
+        g.DrawString(value, fValue, Brushes.Black, x + 160, y);
         y += fValue.GetHeight(g) + 2;
-
-        static System.Drawing.Brush muted() => System.Drawing.Brushes.DimGray;
-        static System.Drawing.Brush ink() => System.Drawing.Brushes.Black;
     }
 
-    static void DrawCell(Graphics g, string text, Font font, System.Drawing.Brush brush,
+    static void DrawCell(Graphics g, string text, Font font, Brush brush,
                          float x, float y, float w, float h, bool center)
     {
         using var sf = new StringFormat
@@ -250,7 +247,7 @@ public sealed class AlignmentReport
     void DrawValue(Graphics g, double? value, AngleSpec? spec, Font font, float x, float y, float w, float h)
     {
         // A missing value prints a centred "---", matching the legend.
-        if (value == null) { DrawCell(g, "---", font, System.Drawing.Brushes.Gray, x, y, w, h, true); return; }
+        if (value == null) { DrawCell(g, "---", font, Brushes.Gray, x, y, w, h, true); return; }
         // Colour rule: black without a spec, green inside the range, red outside it.
         using var b = new SolidBrush(spec == null ? Color.Black
             : spec.Contains(value.Value) ? Green : Red);
