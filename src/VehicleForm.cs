@@ -425,7 +425,7 @@ public sealed class VehicleForm : Form
 
     void UpdateEntryMode()
     {
-        var header = LimitsMode ? new[] { "min", "ideal", "max" }.Select(t => t) : new[] { "ideal", "− tol", "+ tol" };
+        var header = LimitsMode ? new[] { "min", "ideal", "max" } : new[] { "ideal", "− tol", "+ tol" };
         for (var side = 0; side < 2; side++)
         {
             var start = side == 0 ? ColLeft : ColRight;
@@ -715,7 +715,7 @@ public sealed class VehicleForm : Form
 
     async Task ImportFromWeb()
     {
-        var url = "http://www.jltechno.com/en/alignment_specs.php?ModelID=";
+        var url = JltechnoImporter.ExampleUrl;
         // Clipboard access can throw while another program holds the clipboard. Any failure just
         // keeps the default address.
         try
